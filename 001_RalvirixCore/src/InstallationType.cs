@@ -1,0 +1,9 @@
+namespace Ralvirix.Core
+{
+    public enum InstallationType
+    {
+        Full,
+        Binaries,
+        Configuration
+    }
+}
