@@ -44,9 +44,9 @@ namespace Ralvirix.Core
 
             Logger.LogDebug("fullPath: {}; theDirectory: {}", fullPath, theDirectory);
 
-            var javaInstallerDirectory = theDirectory + "\\ralvirix-installer";
-            var javaInstallerPath = javaInstallerDirectory + @"\ralvirix-installer.jar";
-            var ralvirixSsdkBinaryPath = theDirectory + @"\ralvirix-ssdk.zip";
+            var javaInstallerDirectory = Path.Combine(theDirectory!, "ralvirix-installer");
+            var javaInstallerPath = Path.Combine(javaInstallerDirectory, "ralvirix-installer.jar");
+            var ralvirixSsdkBinaryPath = Path.Combine(theDirectory!, "ralvirix-ssdk.zip");
 
             Logger.LogDebug("package path: {} installer path: {}", ralvirixSsdkBinaryPath, javaInstallerPath);
 

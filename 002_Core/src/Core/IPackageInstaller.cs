@@ -1,8 +1,4 @@
-using Core.Core.Interfaces;
 using Core.Database;
-using Core.Extensions;
-using Core.Model;
-using Core.Network.PJL;
 using Flurl;
 using Flurl.Http;
 using Microsoft.AspNetCore.Server.HttpSys;

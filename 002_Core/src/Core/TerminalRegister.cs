@@ -156,7 +156,7 @@ namespace Core.Core
 				foreach (var terminalConnection in _activeTerminals.Values)
 				{
 					terminalConnection.ConnectionStatus.Hello = HelloResultResult.Unknown;
-					terminalConnection.ConnectionStatus.Heartbeat = HeartbeatResult.Success;
+					terminalConnection.ConnectionStatus.Heartbeat = HeartbeatResultResult.Success;
 					_waitingTerminals[terminalConnection.TerminalId] = terminalConnection;
 				}
 
@@ -180,7 +180,7 @@ namespace Core.Core
 				if (_activeTerminals.TryGetValue(id, out var terminal))
 				{
 					terminal.ConnectionStatus.Hello = HelloResultResult.Unknown;
-					terminal.ConnectionStatus.Heartbeat = HeartbeatResult.Success;
+					terminal.ConnectionStatus.Heartbeat = HeartbeatResultResult.Success;
 					_waitingTerminals[terminal.TerminalId] = terminal;
 					_activeTerminals.Remove(id);
 					WaitingTerminalsChanges?.Invoke(this);

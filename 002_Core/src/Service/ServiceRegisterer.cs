@@ -22,7 +22,7 @@ public class ServiceRegisterer : IServiceRegisterer
     {
         _logger = logger;
         // An empty root path disables registration: every process call becomes a no-op.
-        _phpCliLocation = string.IsNullOrEmpty(pathToRoot) ? string.Empty : Path.Combine(pathToRoot, "bin\\cli.bat");
+        _phpCliLocation = string.IsNullOrEmpty(pathToRoot) ? string.Empty : Path.Combine(pathToRoot, "bin", "cli.bat");
     }
 
     public async Task RegisterAsync(ServiceRegistration service, CancellationToken ct = default)

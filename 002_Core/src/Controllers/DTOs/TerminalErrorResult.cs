@@ -1,0 +1,7 @@
+namespace Core.Controllers.DTOs;
+
+public enum TerminalErrorResult
+{
+    Success,
+    NoTerminal
+}

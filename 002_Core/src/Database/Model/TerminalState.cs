@@ -1,0 +1,7 @@
+namespace Core.Database.Model;
+
+public enum TerminalState
+{
+    Initialized,
+    InitializationFailed
+}

@@ -1,0 +1,11 @@
+namespace Core.Network.Model;
+
+public enum FennoNoLogLevel
+{
+    Trace,
+    Debug,
+    Info,
+    Warning,
+    Error,
+    Critical
+}

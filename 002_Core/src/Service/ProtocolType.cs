@@ -1,0 +1,6 @@
+namespace Core.Service;
+
+public enum ProtocolType
+{
+    Tcp
+}

@@ -1,0 +1,6 @@
+namespace Core.WebSocket;
+
+public interface IWebSocketClient : IDisposable
+{
+    void StartBackgroundTask(string fennonoUrl);
+}
