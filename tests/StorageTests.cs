@@ -8,9 +8,11 @@ namespace RalvirixCore.Tests;
 public class StorageTests
 {
     [Fact]
-    public async Task StoredElraNoIsFoundWithItsValuesAndDeleted()
+    public async Task StoredElraNoIsFoundWithItsValuesAndDeletedWithTheUninstaller()
     {
-        await using var provider = TestServices.Build();
+        await using var standIns = await StandIns.StartAsync();
+        standIns.StartDevice("127.0.0.9");
+        await using var provider = TestServices.Build(standIns.Settings);
         var terminal = TestServices.NewElraNo("t-1", "127.0.0.9", new() { ["installType"] = "2", ["customOptions"] = "EnableJavaInstallerDevMode" });
         terminal.Capabilities = new() { FwVersion = "7.1", BuildDate = "2026-01-02" };
         using (var dbContext = await provider.GetRequiredService<BaseDbContextFactory>().AcquireDbContextAsync())
@@ -35,5 +37,6 @@ public class StorageTests
 
         await manager.DeleteAsync("t-1", CancellationToken.None);
         Assert.Null(await manager.FindAsync("t-1"));
+        await standIns.DeviceReceivedAsync("installer {\"action\":\"-r\",\"file\":\"ralvirix-ssdk.zip\"}");
     }
 }

@@ -2,6 +2,7 @@ using Core;
 using Core.Controllers.Server;
 using Core.Core;
 using Core.Database;
+using Core.Network.TerminalConnection;
 using Core.Service;
 using Core.WebSocket;
 using FirebirdSql.Data.FirebirdClient;
@@ -61,6 +62,7 @@ namespace Ralvirix.Core
             services.Configure<TerminalConfig>(_configuration.GetSection("Terminal"));
 
             services.AddHostedService<HelloService>();
+            services.AddHostedService<TerminalListener>();
         }
 
         public void Configure(IApplicationBuilder app)
