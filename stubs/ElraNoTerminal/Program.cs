@@ -110,13 +110,15 @@ public class Device
         await client.ConnectAsync(IPAddress.Loopback, servicePort, ct);
         var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
         await writer.WriteLineAsync(JsonConvert.SerializeObject(new { terminalId }));
-        var receiving = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var reader = new StreamReader(client.GetStream());
             while (await reader.ReadLineAsync(ct) is { } status)
             {
                 await _output.WriteLineAsync($"connection status {status}");
             }
+
+            await _output.WriteLineAsync("connection closed by the service");
         }, ct);
 
         while (await input.ReadLineAsync(ct) is { } line)
@@ -124,6 +126,6 @@ public class Device
             await writer.WriteLineAsync(line);
         }
 
-        await receiving;
+        // The end of the input disconnects the terminal.
     }
 }

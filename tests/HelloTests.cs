@@ -1,0 +1,110 @@
+using System.IO.Pipes;
+using Core.Core;
+using Core.Database;
+using ElraNoTerminal;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace RalvirixCore.Tests;
+
+/// <summary>
+/// Hello and heartbeat through the hosted services that Startup registers, with terminals that
+/// connect to the terminal listener, against the server stand-in.
+/// </summary>
+public class HelloTests
+{
+    private static async Task<ServiceProvider> StartAsync(StandIns standIns, params string[] terminals)
+    {
+        var provider = TestServices.Build(standIns.Settings);
+        await provider.GetRequiredService<PackageManager>().SetPackageAsync(standIns.NewPackage(standIns.ServerPort));
+        using (var dbContext = await provider.GetRequiredService<BaseDbContextFactory>().AcquireDbContextAsync())
+        {
+            dbContext.Context.AddRange(terminals.Select((id, i) => TestServices.NewElraNo(id, $"127.0.0.4{i}")));
+            await dbContext.Context.SaveChangesAsync();
+        }
+
+        foreach (var hostedService in provider.GetServices<IHostedService>())
+        {
+            await hostedService.StartAsync(default);
+        }
+
+        return provider;
+    }
+
+    private static async Task StopAsync(ServiceProvider provider)
+    {
+        foreach (var hostedService in provider.GetServices<IHostedService>())
+        {
+            await hostedService.StopAsync(default);
+        }
+
+        await provider.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ConnectedTerminalIsAnnouncedMadeActiveAndItsStatusSentInAHeartbeat()
+    {
+        await using var standIns = await StandIns.StartAsync();
+        var provider = await StartAsync(standIns, "t-1");
+        var register = provider.GetRequiredService<TerminalRegister>();
+        using var typed = new AnonymousPipeServerStream(PipeDirection.Out);
+        var input = new StreamWriter(typed) { AutoFlush = true };
+        var device = new Device(standIns.DeviceOutput, "4.2.0", "2026-11-30");
+        var connected = device.ConnectAsync(int.Parse(standIns.Settings["OPT:TERMINALPORT"]!), "t-1",
+            new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, typed.ClientSafePipeHandle)), default);
+
+        int Reports() => standIns.DeviceOutput.ToString().Split("connection status {\"hello\":0,\"heartbeat\":0}").Length - 1;
+
+        // Told by the hello, then by the heartbeat that its activation starts.
+        await StandIns.EventuallyAsync(() => Reports() == 2, "the hello and the first heartbeat");
+        Assert.True(register.IsTerminalActive("t-1"));
+
+        await input.WriteLineAsync("{\"idle\":false,\"userId\":7,\"jobs\":2}");
+        await StandIns.EventuallyAsync(() => Reports() == 3, "the heartbeat of the new status");
+        var status = (await register.GetTerminalAsync("t-1"))!.TerminalStatus;
+        Assert.Equal((false, 7, 2), (status.Idle, status.UserId, status.Jobs));
+
+        typed.Dispose();
+        await connected;
+        await StandIns.EventuallyAsync(() => register.GetTerminalAsync("t-1").Result == null, "the closed connection removed");
+        await StopAsync(provider);
+    }
+
+    [Fact]
+    public async Task FailedHeartbeatPutsTheTerminalBackForANewHello()
+    {
+        await using var standIns = await StandIns.StartAsync();
+        var provider = await StartAsync(standIns, "t-1");
+        var register = provider.GetRequiredService<TerminalRegister>();
+        var (connection, terminal) = await TestServices.ConnectAsync("t-1");
+        var reader = new StreamReader(terminal.GetStream());
+
+        // Active without a hello, so the server does not know it.
+        await register.AddActiveTerminal(connection);
+
+        Assert.Equal("{\"hello\":2,\"heartbeat\":1}", await reader.ReadLineAsync());
+        Assert.Equal("{\"hello\":0,\"heartbeat\":0}", await reader.ReadLineAsync());
+        await StandIns.EventuallyAsync(() => register.IsTerminalActive("t-1"), "the terminal active again");
+        await StopAsync(provider);
+    }
+
+    [Fact]
+    public async Task InvalidConfigurationDeletesTheTerminalAndClosesItsConnection()
+    {
+        await using var standIns = await StandIns.StartAsync();
+        standIns.Settings["Terminal:Brand"] = "Other";
+        standIns.StartDevice("127.0.0.40");
+        var provider = await StartAsync(standIns, "t-1");
+        var (connection, terminal) = await TestServices.ConnectAsync("t-1");
+
+        await provider.GetRequiredService<TerminalRegister>().AddWaitingTerminal(connection);
+
+        var reader = new StreamReader(terminal.GetStream());
+        Assert.Equal("{\"hello\":1,\"heartbeat\":0}", await reader.ReadLineAsync());
+        Assert.Null(await reader.ReadLineAsync());
+        using var scope = provider.CreateScope();
+        Assert.Null(await scope.ServiceProvider.GetRequiredService<ITerminalManager>().FindAsync("t-1"));
+        await standIns.DeviceReceivedAsync("installer {\"action\":\"-r\"");
+        await StopAsync(provider);
+    }
+}
