@@ -11,7 +11,7 @@ public delegate void TerminalStatusChangedEventHandler(TerminalConnection sender
 /// A terminal's own connection to the service: it sends its status as JSON lines and is told its
 /// connection status.
 /// </summary>
-public class TerminalConnection : IDisposable
+public class TerminalConnection
 {
     private static readonly JsonSerializerSettings JsonSettings = new()
     {
@@ -59,12 +59,6 @@ public class TerminalConnection : IDisposable
     {
         _client.Close();
         return Task.CompletedTask;
-    }
-
-    public void Dispose()
-    {
-        _client.Dispose();
-        GC.SuppressFinalize(this);
     }
 }
 
