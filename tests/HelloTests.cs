@@ -1,4 +1,7 @@
 using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Core.Core;
 using Core.Database;
 using ElraNoTerminal;
@@ -8,8 +11,9 @@ using Microsoft.Extensions.Hosting;
 namespace RalvirixCore.Tests;
 
 /// <summary>
-/// Hello and heartbeat through the hosted services that Startup registers, with terminals that
-/// connect to the terminal listener, against the server stand-in.
+/// Hello and heartbeat through the hosted services that Startup registers, against the server
+/// stand-in. Terminals connect to the terminal listener, except in the failed-heartbeat and
+/// invalid-configuration tests, which hand the connection to the register themselves.
 /// </summary>
 public class HelloTests
 {
@@ -67,6 +71,28 @@ public class HelloTests
         typed.Dispose();
         await connected;
         await StandIns.EventuallyAsync(() => register.GetTerminalAsync("t-1").Result == null, "the closed connection removed");
+        await StopAsync(provider);
+    }
+
+    [Fact]
+    public async Task UnknownTerminalIsDisconnectedAndAStoredOneIsStillAnnounced()
+    {
+        await using var standIns = await StandIns.StartAsync();
+        var provider = await StartAsync(standIns, "t-1");
+        var port = int.Parse(standIns.Settings["OPT:TERMINALPORT"]!);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+        async Task<string?> ConnectAndReadAsync(string terminalId)
+        {
+            using var terminal = new TcpClient();
+            await terminal.ConnectAsync(IPAddress.Loopback, port, timeout.Token);
+            var stream = terminal.GetStream();
+            await stream.WriteAsync(Encoding.UTF8.GetBytes($"{{\"terminalId\":\"{terminalId}\"}}\n"), timeout.Token);
+            return await new StreamReader(stream).ReadLineAsync(timeout.Token);
+        }
+
+        Assert.Null(await ConnectAndReadAsync("t-77"));
+        Assert.Equal("{\"hello\":0,\"heartbeat\":0}", await ConnectAndReadAsync("t-1"));
         await StopAsync(provider);
     }
 

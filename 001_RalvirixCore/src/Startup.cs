@@ -44,7 +44,7 @@ namespace Ralvirix.Core
                 PacketSize = 8192,
                 Pooling = true
             }.ConnectionString;
-            services.AddSingleton(new DbContextOptionsBuilder<RalvirixDatabaseContext>().UseFirebird(connectionString).Options);
+            services.AddSingleton<DbContextOptions>(new DbContextOptionsBuilder<RalvirixDatabaseContext>().UseFirebird(connectionString).Options);
             services.AddSingleton<BaseDbContextFactory, RalvirixDbContextFactory>();
 
             services.AddSingleton<FennoNoService>();

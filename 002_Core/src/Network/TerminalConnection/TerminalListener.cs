@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
 using Core.Core;
+using Core.Database.Model;
+using Core.Helpers;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -11,32 +14,42 @@ namespace Core.Network.TerminalConnection;
 
 /// <summary>
 /// Accepts the terminals' own connections on OPT:TERMINALPORT. A terminal's first line names it
-/// ({"terminalId": ID}) and puts its connection on the register's waiting list; each later line is
-/// its status. When the terminal closes the connection it leaves the register.
+/// ({"terminalId": ID}) and, when that terminal is stored, puts its connection on the register's
+/// waiting list; any other connection is closed. Each later line is its status. When the terminal
+/// closes the connection it leaves the register.
 /// </summary>
 public class TerminalListener : BackgroundService
 {
     private readonly TerminalRegister _terminalRegister;
+    private readonly IServiceScopeFactory _scopeFactory;
     private readonly ILogger<TerminalListener> _logger;
     private readonly int _port;
+    private readonly TcpListener _listener;
 
-    public TerminalListener(TerminalRegister terminalRegister, IConfiguration configuration, ILogger<TerminalListener> logger)
+    public TerminalListener(TerminalRegister terminalRegister, IServiceScopeFactory scopeFactory, IConfiguration configuration, ILogger<TerminalListener> logger)
     {
         _terminalRegister = terminalRegister;
+        _scopeFactory = scopeFactory;
         _logger = logger;
         _port = configuration.GetValue<int>("OPT:TERMINALPORT");
+        _listener = new TcpListener(IPAddress.Any, _port);
+    }
+
+    // The port is open once the service has started; ExecuteAsync runs in the background.
+    public override Task StartAsync(CancellationToken cancellationToken)
+    {
+        _listener.Start();
+        _logger.LogInformation("Listening for terminals on port {}", _port);
+        return base.StartAsync(cancellationToken);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var listener = new TcpListener(IPAddress.Any, _port);
-        listener.Start();
-        _logger.LogInformation("Listening for terminals on port {}", _port);
         try
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                _ = ServeAsync(await listener.AcceptTcpClientAsync(stoppingToken), stoppingToken);
+                _ = ServeAsync(await _listener.AcceptTcpClientAsync(stoppingToken), stoppingToken);
             }
         }
         catch (OperationCanceledException)
@@ -45,7 +58,7 @@ public class TerminalListener : BackgroundService
         }
         finally
         {
-            listener.Stop();
+            _listener.Stop();
         }
     }
 
@@ -59,6 +72,13 @@ public class TerminalListener : BackgroundService
             if (terminalId == null)
             {
                 _logger.LogWarning("A terminal connected without naming itself");
+                return;
+            }
+
+            // HelloService announces each waiting terminal from storage.
+            if (await Fire.Wait<Terminal?>(_scopeFactory, (ITerminalManager terminalManager) => terminalManager.FindAsync(terminalId, ct)) == null)
+            {
+                _logger.LogWarning("Terminal {} is not stored; its connection is closed", terminalId);
                 return;
             }
 
