@@ -92,13 +92,13 @@ public class ServerCallTests
         var maintenance = new DatabaseMaintenance(null!, new DatabaseServerInfoProvider
         {
             DatabaseServerPath = folder,
-            DatabaseSettings = new DatabaseSettings { DbUser = "SYSDBA", DbPwd = "pass word" }
+            DatabaseSettings = new DatabaseSettings { DbUser = "SYSDBA", DbPwd = "pass word", DbName = "/data/ralvirix.fdb" }
         });
 
         await maintenance.DisableAutomaticSweepingAsync();
         await maintenance.ForceGarbageCollectionAsync();
 
-        Assert.Equal("[-h][0][-user][SYSDBA][-pa][pass word][-sweep][-user][SYSDBA][-pa][pass word]",
+        Assert.Equal("[-h][0][-user][SYSDBA][-pa][pass word][/data/ralvirix.fdb][-sweep][-user][SYSDBA][-pa][pass word][/data/ralvirix.fdb]",
             string.Concat(File.ReadAllLines(Path.Combine(folder, "calls"))));
     }
 }
