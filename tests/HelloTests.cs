@@ -4,7 +4,9 @@ using System.Net.Sockets;
 using System.Text;
 using Core.Core;
 using Core.Database;
+using Core.Network.Model;
 using ElraNoTerminal;
+using Flurl.Http.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -12,8 +14,9 @@ namespace RalvirixCore.Tests;
 
 /// <summary>
 /// Hello and heartbeat through the hosted services that Startup registers, against the server
-/// stand-in. Terminals connect to the terminal listener, except in the failed-heartbeat and
-/// invalid-configuration tests, which hand the connection to the register themselves.
+/// stand-in. Terminals connect to the terminal listener, except in the timed-out-hello,
+/// failed-heartbeat and invalid-configuration tests, which hand the connection to the register
+/// themselves.
 /// </summary>
 public class HelloTests
 {
@@ -97,11 +100,37 @@ public class HelloTests
     }
 
     [Fact]
-    public async Task FailedHeartbeatPutsTheTerminalBackForANewHello()
+    public async Task HelloThatTimesOutIsSentAgain()
     {
         await using var standIns = await StandIns.StartAsync();
         var provider = await StartAsync(standIns, "t-1");
+        var settings = provider.GetRequiredService<IFlurlClientFactory>().Get($"http://127.0.0.1:{standIns.ServerPort}/").Settings;
+        var timeout = settings.Timeout;
+        // The first hello times out; the next, five seconds on, gets through.
+        settings.Timeout = TimeSpan.FromTicks(1);
+        var (connection, terminal) = await TestServices.ConnectAsync("t-1");
+        await provider.GetRequiredService<TerminalRegister>().AddWaitingTerminal(connection);
+
+        await Task.Delay(2000);
+        settings.Timeout = timeout;
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        Assert.Equal("{\"hello\":0,\"heartbeat\":0}", await new StreamReader(terminal.GetStream()).ReadLineAsync(wait.Token));
+        await StopAsync(provider);
+    }
+
+    [Fact]
+    public async Task FailedHeartbeatPutsTheTerminalBackForANewHello()
+    {
+        await using var standIns = await StandIns.StartAsync();
+        var provider = await StartAsync(standIns, "t-1", "t-2");
         var register = provider.GetRequiredService<TerminalRegister>();
+
+        // A connection closed before its heartbeat status is told does not end the heartbeats.
+        var (closed, _) = await TestServices.ConnectAsync("t-2");
+        await closed.CloseAsync();
+        await register.AddActiveTerminal(closed);
+        await StandIns.EventuallyAsync(() => closed.ConnectionStatus.Hello == HelloResultResult.Success, "the closed terminal's new hello");
+
         var (connection, terminal) = await TestServices.ConnectAsync("t-1");
         var reader = new StreamReader(terminal.GetStream());
 

@@ -35,11 +35,14 @@ public class ServerCallTests
         await packageManager.InitAsync();
         Assert.True(LoggerManager.Global.IsTraceEnabled);
 
+        // The port is rewritten and the URL's path kept.
         File.Delete(Path.Combine(standIns.Folder, ServicesIniFileHandler.FileName));
+        var package = standIns.NewPackage(5999);
+        package.FennoNoUrl += "fennono/";
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => packageManager.InitAsync(cancel.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => packageManager.SetPackageAsync(package, cancel.Token));
         using var dbContext = await provider.GetRequiredService<BaseDbContextFactory>().AcquireDbContextAsync();
-        Assert.Equal("http://127.0.0.1:8090/", (await dbContext.Context.Packages.SingleAsync()).FennoNoUrl);
+        Assert.Equal("http://127.0.0.1:8090/fennono/", (await dbContext.Context.Packages.SingleAsync()).FennoNoUrl);
     }
 
     [Fact]
@@ -53,6 +56,10 @@ public class ServerCallTests
 
         var service = NewService(standIns.NewPackage(standIns.ServerPort));
         Assert.Equal(await service.GetToken(default), await service.GetToken(default));
+
+        // Another server is not sent the token of the package before.
+        service.Package = shortLived.NewPackage(shortLived.ServerPort);
+        await service.GetServerConfigAsync();
 
         // A token with less than five minutes left is not used again.
         service = NewService(shortLived.NewPackage(shortLived.ServerPort));

@@ -2,6 +2,7 @@ using System.Reflection;
 using Core;
 using Core.Controllers.DTOs;
 using Core.Core;
+using Core.Database;
 using Core.Database.Model;
 using Core.Network.Model;
 using Microsoft.Extensions.DependencyInjection;
@@ -69,6 +70,13 @@ public class TerminalTests
         Assert.Equal(1, Count(standIns, "capabilities"));
         Assert.Equal(3, Count(standIns, "packageInfo"));
         Assert.Contains("\"idleTimeout\":30", standIns.DeviceOutput.ToString());
+        using (var dbContext = await provider.GetRequiredService<BaseDbContextFactory>().AcquireDbContextAsync())
+        {
+            // A stored name that no longer resolves does not end the search.
+            dbContext.Context.Add(TestServices.NewElraNo("t-0", "retired-printer.invalid"));
+            await dbContext.Context.SaveChangesAsync();
+        }
+
         Assert.Equal(30, (await Manager(scope).FindByAddressAsync("127.0.0.32", default))!.TerminalModel.IdleTimeout);
         Assert.Null(await Manager(scope).FindByAddressAsync("127.0.0.99", default));
     }

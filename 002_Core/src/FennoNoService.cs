@@ -40,10 +40,11 @@ public class FennoNoService
         set
         {
             _package = value;
-            // Setting a package swaps the client, but the cached _authData is kept;
-            // _packageAuthData is reset instead.
+            // Setting a package swaps the client and drops the cached token, which was issued for
+            // the package before; _packageAuthData is reset too.
             _flurlClient = _flurlClientFactory.Get(_package.FennoNoUrl);
             _flurlClient.BaseUrl = _package.FennoNoUrl;
+            _authData = null;
             _packageAuthData = new AuthData();
         }
     }

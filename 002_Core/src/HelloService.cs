@@ -66,10 +66,8 @@ public class HelloService : IHostedService
         }
         
         _cts!.Cancel(); // Cancel our internal cts. At this point it's possible that casted Cancel to local cancellation is not required.
-        // The delay never finishes on its own and the token is already cancelled, so this
-        // completes as soon as either loop ends or the delay is cancelled; it does not wait for
-        // both loops.
-        await Task.WhenAny(_hbWork!, _helloWork!, Task.Delay(-1, _cts.Token));
+        // Waits for both loops to end, or until the host gives up waiting.
+        await Task.WhenAny(Task.WhenAll(_hbWork!, _helloWork!), Task.Delay(-1, cancellationToken));
     }
 
     private async Task HelloWork(CancellationToken ctsToken)
@@ -177,28 +175,29 @@ public class HelloService : IHostedService
                                 await _terminalRegister.AddWaitingTerminal(terminalConnection);
                                 break;
                         }
+
+                        terminalConnections.Remove(helloResponse.Id);
                     }
                 }
                 catch (FlurlHttpException he)
                 {
-                    // A cancelled request is rethrown as TaskCanceledException so the outer
-                    // handler can tell shutdown apart from a failure.
-                    if (he.InnerException is TaskCanceledException)
+                    // A request cancelled by the stop is rethrown as TaskCanceledException so the
+                    // outer handler ends the loop; a timeout is retried like any other failure.
+                    if (he.InnerException is TaskCanceledException && ctsToken.IsCancellationRequested)
                     {
                         throw he.InnerException;
                     }
 
-                    // Unlike the general catch, this path neither re-adds the batch nor sets
-                    // retry, so these terminals leave the waiting list.
                     _logger.LogWarning(he, "HelloService | Hello Call threw an exception.");
+                    retry = true;
+                    await _terminalRegister.AddWaitingTerminals(terminalConnections.Values);
                 }
                 catch (Exception e)
                 {
                     _logger.LogError(e, "Error sending hello to server");
                     retry = true;
-                    // On any other error the whole batch is re-queued, including terminals already
-                    // handled before the failure.
-                    await _terminalRegister.AddWaitingTerminals(waitingTerminals);
+                    // On any other error the terminals of the batch not yet handled are re-queued.
+                    await _terminalRegister.AddWaitingTerminals(terminalConnections.Values);
                 }
 
                 if (!retry)
@@ -289,7 +288,15 @@ public class HelloService : IHostedService
                         // Throws KeyNotFoundException if the server returns an id that is not
                         // active, and that ends the heartbeat loop.
                         activeTerminals[response.Id].ConnectionStatus.Heartbeat = response.Result;
-                        await activeTerminals[response.Id].ReportConnectionStatus();
+                        // As with hello, a closed connection must not end the heartbeats of the others.
+                        try
+                        {
+                            await activeTerminals[response.Id].ReportConnectionStatus();
+                        }
+                        catch (Exception e)
+                        {
+                            _logger.LogError(e, "The heartbeat status was not delivered to the printer; is the connection closed?");
+                        }
 
                         if (response.Result != HeartbeatResultResult.Success)
                         {

@@ -23,7 +23,13 @@ public class TerminalApiException : Exception
         SerializationInfo info,
         StreamingContext context) : base(info, context)
     {
-        // Reads an entry named Error; nothing shown here writes that entry during serialization.
+        // Reads the entry named Error that GetObjectData writes.
         Error = (TerminalApiErrorDto)info.GetValue("Error", typeof(TerminalApiErrorDto))!;
+    }
+
+    public override void GetObjectData(SerializationInfo info, StreamingContext context)
+    {
+        base.GetObjectData(info, context);
+        info.AddValue("Error", Error);
     }
 }

@@ -185,7 +185,7 @@ public class PackageManager
         
         _logger.LogDebug("Port has changed from {} into {}", fennonoUrl.Port, proxyPort);
         
-        package.FennoNoUrl = new UriBuilder(fennonoUrl.Scheme, fennonoUrl.Host, proxyPort).ToString();
+        package.FennoNoUrl = new UriBuilder(fennonoUrl) { Port = proxyPort }.ToString();
         // The service gets the new URL at once, before the database save finishes.
         _fennoNoService.Package = package;
         await UpdatePackageAsync(package, token);

@@ -46,7 +46,7 @@ public class ServicesIniFileHandler {
 
             // Removes one pair of surrounding double quotes: "\"8090\"" becomes "8090". A lone
             // quote character is left as is.
-            if (value.StartsWith('"') && value.EndsWith('"')) {
+            if (value.Length > 1 && value.StartsWith('"') && value.EndsWith('"')) {
                value = value.Substring(1, value.Length - 2);
             }
 

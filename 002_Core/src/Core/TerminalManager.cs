@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using Core.Controllers.DTOs;
 using Core.Database;
 using Core.Database.Model;
@@ -186,8 +187,16 @@ namespace Core.Core
 						return true;
 					}
 					
-					var dnsHost = Dns.GetHostAddresses(terminal.TerminalModel.PrinterAddress);
-					return dnsHost.Any(ipAddress => ipAddress.MapToIPv4().ToString() == terminalAddress);
+					// A stored name that does not resolve is skipped.
+					try
+					{
+						var dnsHost = Dns.GetHostAddresses(terminal.TerminalModel.PrinterAddress);
+						return dnsHost.Any(ipAddress => ipAddress.MapToIPv4().ToString() == terminalAddress);
+					}
+					catch (SocketException)
+					{
+						return false;
+					}
 				});
 			
 			return terminal;

@@ -85,16 +85,20 @@ namespace Core.Core
 
 				_activeTerminals[newActiveTerminal.TerminalId] = newActiveTerminal;
 
-				newActiveTerminal.TerminalStatusChanged += sender =>
-				{
-					ActiveTerminalsStatusChanges?.Invoke(this);
-				};
+				// Subscribed once, however often the terminal becomes active again.
+				newActiveTerminal.TerminalStatusChanged -= OnTerminalStatusChanged;
+				newActiveTerminal.TerminalStatusChanged += OnTerminalStatusChanged;
 				ActiveTerminalsStatusChanges?.Invoke(this);
 			}
 			finally
 			{
 				_activeTerminalsLock.Release();
 			}
+		}
+
+		private void OnTerminalStatusChanged(TerminalConnection sender)
+		{
+			ActiveTerminalsStatusChanges?.Invoke(this);
 		}
 
 		public async Task<TerminalConnection?> GetTerminalAsync(string id)
@@ -198,7 +202,15 @@ namespace Core.Core
 
 		public bool IsTerminalActive(string id)
 		{
-			return _activeTerminals.ContainsKey(id);
+			try
+			{
+				_activeTerminalsLock.Wait();
+				return _activeTerminals.ContainsKey(id);
+			}
+			finally
+			{
+				_activeTerminalsLock.Release();
+			}
 		}
 	}
 }

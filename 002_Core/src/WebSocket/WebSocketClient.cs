@@ -29,6 +29,7 @@ public class WebSocketClient : IWebSocketClient
     private readonly CancellationToken _cancellationToken;
     private readonly ServicesIniFileHandler _servicesIniFileHandler;
     private readonly bool _debug;
+    private readonly ManualResetEventSlim _exitEvent = new();
 
     private WebsocketClient _client;
     private string _fennonoUrl;
@@ -64,7 +65,6 @@ public class WebSocketClient : IWebSocketClient
 
     private async Task StartAsync()
     {
-        var exitEvent = new ManualResetEventSlim();
         try
         {
             var url = GetWebSocketUri();
@@ -102,9 +102,8 @@ public class WebSocketClient : IWebSocketClient
             await _client.Start();
             _logger.LogDebug("Web socket is started");
 
-            // Parks this thread for the client's lifetime; the event is never set and the token is
-            // None, so it only ends on an exception.
-            exitEvent.Wait(_cancellationToken);
+            // Parks this thread for the client's lifetime; Dispose sets the event.
+            _exitEvent.Wait(_cancellationToken);
         }
         catch (Exception e)
         {
@@ -127,6 +126,7 @@ public class WebSocketClient : IWebSocketClient
     protected virtual void Dispose(bool disposing)
     {
         _client?.Dispose();
+        _exitEvent.Set();
     }
 
     #endregion
@@ -195,7 +195,16 @@ public class WebSocketClient : IWebSocketClient
 
     private void UnsubscribeEvents()
     {
-        foreach (var subscriptionId in _subscriptionIds)
+        // Result packets are handled on the thread pool, so the ids are taken under a lock.
+        int[] subscriptionIds;
+        lock (_subscriptionIds)
+        {
+            subscriptionIds = _subscriptionIds.ToArray();
+            // Ids are cleared even if some unsubscribe sends fail.
+            _subscriptionIds.Clear();
+        }
+
+        foreach (var subscriptionId in subscriptionIds)
         {
             try
             {
@@ -211,9 +220,6 @@ public class WebSocketClient : IWebSocketClient
                 _logger.LogError(e, "Error when un-subscribing {}", subscriptionId);
             }
         }
-
-        // Ids are cleared even if some unsubscribe sends failed.
-        _subscriptionIds.Clear();
     }
 
     protected async Task SubscribeTopicAsync(string topic)
@@ -277,7 +283,10 @@ public class WebSocketClient : IWebSocketClient
         _logger.LogDebug("Successfully subscribing a topic. SubscriptionId: {}", data);
         // Each Result packet is taken as a subscription id; a non-integer payload throws and is
         // logged by the caller.
-        _subscriptionIds.Add(Convert.ToInt32(data));
+        lock (_subscriptionIds)
+        {
+            _subscriptionIds.Add(Convert.ToInt32(data));
+        }
     }
 
     private async Task ProcessMessageDataAsync(string data)
