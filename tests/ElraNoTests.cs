@@ -12,7 +12,7 @@ public class ElraNoTests
         Assert.Equal(InstallationType.Full, terminal.InstallationType);
         Assert.Equal(CustomOptions.None, terminal.CustomOptions);
         Assert.False(terminal.LogDebug);
-        Assert.False(terminal.validateInstallCertificate);
+        Assert.False(terminal.ValidateInstallCertificate);
         Assert.True(terminal.RejectUnauthorizedJobs);
         Assert.True(terminal.ConfigureSmtp);
         Assert.Equal(60, terminal.InstallTimeout);

@@ -10,7 +10,7 @@ namespace Ralvirix.Core
         public bool LogDebug => ParseVendorParamBoolean("logDebugEnabled", false);
         public InstallationType InstallationType => ParseVendorParamEnum("installType", InstallationType.Full);
         public string AppList => ParseVendorParamString("appList");
-        public bool validateInstallCertificate => ParseVendorParamBoolean("validateInstallCertificate", false);
+        public bool ValidateInstallCertificate => ParseVendorParamBoolean("validateInstallCertificate", false);
         
         public int InstallTimeout => int.TryParse(ParseVendorParamString("installTimeout"), out var minutes) ? minutes : 60;
         

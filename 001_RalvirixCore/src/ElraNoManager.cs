@@ -36,7 +36,7 @@ namespace Ralvirix.Core
                 TerminalModel = terminalModel
             };
 
-        private bool RunExternalRunJavaInstaller(ElraNo terminal, string arg, string logHead)
+        private bool RunExternalJavaInstaller(ElraNo terminal, string arg, string logHead)
         {
             var fullPath = Assembly.GetExecutingAssembly().Location;
 
@@ -81,7 +81,7 @@ namespace Ralvirix.Core
             }
 
             var certlessOption = "";
-            if (!terminal.validateInstallCertificate)
+            if (!terminal.ValidateInstallCertificate)
             {
                 certlessOption = "-certless ";
             }
@@ -228,7 +228,7 @@ namespace Ralvirix.Core
             }
 
 
-            var res = RunExternalRunJavaInstaller(elraNo, arguments,
+            var res = RunExternalJavaInstaller(elraNo, arguments,
                 "<--term=" + terminal.Id + " | ip=" + terminal.TerminalModel.PrinterAddress + " --> ");
 
             return Task.FromResult(res);
@@ -236,7 +236,7 @@ namespace Ralvirix.Core
 
 
         protected override Task<bool> UninstallTerminalPackageAsync(Terminal terminal, CancellationToken ct) =>
-            Task.FromResult(RunExternalRunJavaInstaller((ElraNo) terminal, "-r",
+            Task.FromResult(RunExternalJavaInstaller((ElraNo) terminal, "-r",
                 "<--term=" + terminal.Id + " | ip=" + terminal.TerminalModel.PrinterAddress + " --> "));
 
 
