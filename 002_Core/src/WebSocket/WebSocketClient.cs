@@ -24,7 +24,7 @@ public class WebSocketClient : IWebSocketClient
     protected const string LicenseChange = "license.change";
     private readonly ILogger<WebSocketClient> _logger;
     private readonly JsonSerializerSettings _jsonSerializerSettings;
-    private readonly FennoNoService _globalService;
+    private readonly FennoNoService _fennoNoService;
     private readonly List<int> _subscriptionIds;
     private readonly CancellationToken _cancellationToken;
     private readonly ServicesIniFileHandler _servicesIniFileHandler;
@@ -35,7 +35,7 @@ public class WebSocketClient : IWebSocketClient
     private string _fennonoUrl;
     protected readonly IServiceScopeFactory ScopeFactory;
     
-    public WebSocketClient(FennoNoService globalService, ILogger<WebSocketClient> logger, IServiceScopeFactory scopeFactory, ServicesIniFileHandler servicesIniFileHandler, IConfiguration configuration)
+    public WebSocketClient(FennoNoService fennoNoService, ILogger<WebSocketClient> logger, IServiceScopeFactory scopeFactory, ServicesIniFileHandler servicesIniFileHandler, IConfiguration configuration)
     {
         _logger = logger;
         _jsonSerializerSettings = new JsonSerializerSettings
@@ -43,7 +43,7 @@ public class WebSocketClient : IWebSocketClient
             ContractResolver = new CamelCasePropertyNamesContractResolver()
         };
         ScopeFactory = scopeFactory;
-        _globalService = globalService;
+        _fennoNoService = fennoNoService;
         _subscriptionIds = new List<int>();
         _cancellationToken = CancellationToken.None;
         _servicesIniFileHandler = servicesIniFileHandler;
@@ -230,7 +230,7 @@ public class WebSocketClient : IWebSocketClient
             // stays unsubscribed.
             var subscribeRequest = new SubscribeRequest(new()
             {
-                AuthToken = await _globalService.GetToken(_cancellationToken),
+                AuthToken = await _fennoNoService.GetToken(_cancellationToken),
                 Topic = topic,
                 Filter = Array.Empty<SubscribeFilter>()
             });
@@ -364,13 +364,13 @@ public class WebSocketClient : IWebSocketClient
                 return url;
             }
 
-            _logger.LogDebug("Couldn't get web socket Uri from {}. The default Uri will be used.", "services.ini");
+            _logger.LogDebug("Couldn't get web socket Uri from {}. The default Uri will be used.", ServicesIniFileHandler.FileName);
 
             return GetDefaultWebSocketUri();
         }
         catch (Exception e)
         {
-            _logger.LogError(e, "Error when getting web socket Uri from {}; the default Uri will be used", "services.ini");
+            _logger.LogError(e, "Error when getting web socket Uri from {}; the default Uri will be used", ServicesIniFileHandler.FileName);
             return GetDefaultWebSocketUri();
         }
     }
@@ -395,10 +395,10 @@ public class WebSocketClient : IWebSocketClient
     /// <returns> An Uri read from services.ini file. </returns>
     private Uri GetWebSocketUriFromFile()
     {
-        string scheme = _servicesIniFileHandler["platform.messages.scheme"];
-        string hostname = _servicesIniFileHandler["platform.messages.hostname"];
-        string port = _servicesIniFileHandler["platform.messages.port"];
-        string path = _servicesIniFileHandler["platform.messages.url"];
+        string scheme = _servicesIniFileHandler[ServicesIniFileHandler.MessagesScheme];
+        string hostname = _servicesIniFileHandler[ServicesIniFileHandler.MessagesHostname];
+        string port = _servicesIniFileHandler[ServicesIniFileHandler.MessagesPort];
+        string path = _servicesIniFileHandler[ServicesIniFileHandler.MessagesUrl];
 
         // All four keys are required; any empty one falls back to the default URI.
         if (AnyEmptyValue(scheme, hostname, port, path, out var emptyParameter))
