@@ -26,7 +26,7 @@ public class HelloService : IHostedService
     private readonly TerminalConfig _terminalConfig;
     private readonly IServiceScopeFactory _scopeFactory;
 
-    private Task? _hbWork;
+    private Task? _heartBeatWork;
     private Task? _helloWork;
     private CancellationTokenSource? _cts;
 
@@ -48,7 +48,7 @@ public class HelloService : IHostedService
         // host token is never cancelled.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); // No task should continue running after cancellation, but I'm afraid of https://github.com/dotnet/runtime/issues/36063 and similar issues
 
-        _hbWork = Task.Run(async () => await HeartBeatWork(_cts.Token), _cts.Token);
+        _heartBeatWork = Task.Run(async () => await HeartBeatWork(_cts.Token), _cts.Token);
         _helloWork = Task.Run(async () => await HelloWork(_cts.Token), _cts.Token);
 
         return Task.CompletedTask;
@@ -59,7 +59,7 @@ public class HelloService : IHostedService
         _logger.LogInformation("HelloService | Stopping Service. Gratefully: {}", cancellationToken.IsCancellationRequested);
         
         // StartAsync was never called, so there is no token source to cancel.
-        if (_hbWork == null && _helloWork == null)
+        if (_heartBeatWork == null && _helloWork == null)
         {
             // Nothing to stop, nothing to clean up
             return;
@@ -67,15 +67,15 @@ public class HelloService : IHostedService
         
         _cts!.Cancel(); // Cancel our internal cts. At this point it's possible that casted Cancel to local cancellation is not required.
         // Waits for both loops to end, or until the host gives up waiting.
-        await Task.WhenAny(Task.WhenAll(_hbWork!, _helloWork!), Task.Delay(-1, cancellationToken));
+        await Task.WhenAny(Task.WhenAll(_heartBeatWork!, _helloWork!), Task.Delay(-1, cancellationToken));
     }
 
     private async Task HelloWork(CancellationToken ctsToken)
     {
         // Auto-reset, so a burst of change events collapses into a single pass through the loop.
-        AsyncAutoResetEvent eResetEvent = new();
+        AsyncAutoResetEvent waitingTerminalsChanged = new();
         // The handler is attached each time the loop starts and is never detached.
-        _terminalRegister.WaitingTerminalsChanges += (_) => { eResetEvent.Set(); };
+        _terminalRegister.WaitingTerminalsChanges += (_) => { waitingTerminalsChanged.Set(); };
 
         try
         {
@@ -83,7 +83,7 @@ public class HelloService : IHostedService
 
             while (!ctsToken.IsCancellationRequested)
             {
-                await eResetEvent.WaitAsync(ctsToken);
+                await waitingTerminalsChanged.WaitAsync(ctsToken);
 
                 // Short pause so terminals that arrive close together are collected into one hello
                 // batch.
@@ -146,8 +146,8 @@ public class HelloService : IHostedService
                         // responses from being handled.
                         try
                         {
-                            terminalConnections[helloResponse.Id].ConnectionStatus.Hello = helloResponse.Result.Result;
-                            await terminalConnections[helloResponse.Id].ReportConnectionStatus();
+                            terminalConnection.ConnectionStatus.Hello = helloResponse.Result.Result;
+                            await terminalConnection.ReportConnectionStatus();
                         }
                         catch (Exception e)
                         {
@@ -208,7 +208,7 @@ public class HelloService : IHostedService
                 // Waits 5 seconds before retrying, then signals itself, since nothing else may
                 // raise the event.
                 await Task.Delay(5000, ctsToken);
-                eResetEvent.Set();
+                waitingTerminalsChanged.Set();
             }
         }
         catch (TaskCanceledException tce) // Thrown on task that has already been cancelled
@@ -244,8 +244,8 @@ public class HelloService : IHostedService
     {
         // Manual reset, so IsSet can be read after the wait to tell a status change from a
         // timeout.
-        AsyncManualResetEvent asyncAutoResetEvent = new();
-        _terminalRegister.ActiveTerminalsStatusChanges += (_) => { asyncAutoResetEvent.Set(); };
+        AsyncManualResetEvent activeTerminalsStatusChanged = new();
+        _terminalRegister.ActiveTerminalsStatusChanges += (_) => { activeTerminalsStatusChanged.Set(); };
 
         try
         {
@@ -255,10 +255,10 @@ public class HelloService : IHostedService
             {
                 // WhenAny does not observe the losing task, so a cancelled wait shows up only at
                 // the next awaited delay.
-                await Task.WhenAny(Task.Delay(30000, ctsToken), asyncAutoResetEvent.WaitAsync(ctsToken));
-                var stateChanged = asyncAutoResetEvent.IsSet;
+                await Task.WhenAny(Task.Delay(30000, ctsToken), activeTerminalsStatusChanged.WaitAsync(ctsToken));
+                var stateChanged = activeTerminalsStatusChanged.IsSet;
                 // Very first thing to do, so if something unexpected is thrown, we don't sleep extra.
-                asyncAutoResetEvent.Reset();
+                activeTerminalsStatusChanged.Reset();
 
                 var activeTerminals = await _terminalRegister.GetActiveTerminals();
 
