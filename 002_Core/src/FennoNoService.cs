@@ -119,7 +119,7 @@ public class FennoNoService
     /// </summary>
     public async Task<string> GetToken(CancellationToken ct)
     {
-        if (_authData == null || _authData.IsValid() == false)
+        if (_authData == null || !_authData.IsValid())
         {
             try
             {
@@ -270,7 +270,6 @@ public class AuthData
         var expireTime = _tokenAcquiredTime.Add(TimeSpan.FromSeconds(_token!.ExpiresIn));
 
         // This will prevent new hello being sent.
-        var ok = expireTime >= DateTime.Now.Add(TimeSpan.FromMinutes(5));
-        return ok;
+        return expireTime >= DateTime.Now.Add(TimeSpan.FromMinutes(5));
     }
 }

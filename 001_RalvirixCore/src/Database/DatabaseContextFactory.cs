@@ -16,7 +16,7 @@ namespace Ralvirix.Core.Database
 
             var dbSettings = config.GetSection("DB").Get<DatabaseSettings>();
 
-            var b = new FbConnectionStringBuilder
+            var connectionStringBuilder = new FbConnectionStringBuilder
             {
                 DataSource = dbSettings.DbServer,
                 Database = Path.Combine(Directory.GetCurrentDirectory(), "database.fdb"),
@@ -31,7 +31,7 @@ namespace Ralvirix.Core.Database
             };
 
             var optionsBuilder = new DbContextOptionsBuilder<RalvirixDatabaseContext>();
-            optionsBuilder.UseFirebird(b.ConnectionString);
+            optionsBuilder.UseFirebird(connectionStringBuilder.ConnectionString);
 
             return new RalvirixDatabaseContext(optionsBuilder.Options);
         }

@@ -53,7 +53,7 @@ namespace Ralvirix.Core.Database
             {
                 process = Process.Start(new ProcessStartInfo
                 {
-                    FileName = Path.Combine(_databaseServerInfoProvider.DatabaseServerPath, "gfix") ?? "",
+                    FileName = Path.Combine(_databaseServerInfoProvider.DatabaseServerPath, "gfix"),
                     Arguments = $"{argument} -user {CommandLineArgument.Quote(_databaseServerInfoProvider.DatabaseSettings.DbUser)} -pa {CommandLineArgument.Quote(_databaseServerInfoProvider.DatabaseSettings.DbPwd)} {CommandLineArgument.Quote(_databaseServerInfoProvider.DatabaseSettings.DbName)}",
                     WindowStyle = ProcessWindowStyle.Hidden
                 });

@@ -25,5 +25,5 @@ public class Logging
 
 public class LogLevelApp
 {
-    public System.Nullable<Microsoft.Extensions.Logging.LogLevel> Default { get; set; }
+    public Microsoft.Extensions.Logging.LogLevel? Default { get; set; }
 }

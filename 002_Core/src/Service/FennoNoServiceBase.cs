@@ -141,11 +141,11 @@ public abstract class FennoNoServiceBase : IDisposable
         try
         {
             _webHost = BuildWebHost();
-            var serviceProviderFactory = _webHost.Services.GetRequiredService<IServiceScopeFactory>();
+            var scopeFactory = _webHost.Services.GetRequiredService<IServiceScopeFactory>();
             
             // The scope stays open until registration finishes, as ReportServiceStateAsync
             // resolves from it.
-            using var scope = serviceProviderFactory.CreateScope();
+            using var scope = scopeFactory.CreateScope();
             await InitializeSingletonServicesAsync(scope);
 
             await _webHost.StartAsync(Cts.Token);
@@ -168,8 +168,8 @@ public abstract class FennoNoServiceBase : IDisposable
 
     private async Task StopAsync()
     {
-        var serviceProviderFactory = _webHost.Services.GetRequiredService<IServiceScopeFactory>();
-        var scope = serviceProviderFactory.CreateScope();
+        var scopeFactory = _webHost.Services.GetRequiredService<IServiceScopeFactory>();
+        var scope = scopeFactory.CreateScope();
         
         try
         {
