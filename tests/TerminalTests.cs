@@ -155,7 +155,7 @@ public class TerminalTests
         standIns.StartDevice("127.0.0.36");
         await Manager(scope).CreateOrUpdateAsync("t-1", TestServices.NewElraNo("t-1", "127.0.0.36").TerminalModel, default);
         var jobs = new PjlJobManager(scope.ServiceProvider.GetRequiredService<ITerminalManager>());
-        var jobStart = new JobStartDto { User = new() { Id = 7 }, Job = new() { externalId = "ext-5" } };
+        var jobStart = new JobStartDto { User = new() { Id = 7 }, Job = new() { ExternalId = "ext-5" } };
         var release = new JobReleaseInputDto { Values = { ["jobs"] = new JArray(5) } };
 
         Assert.Equal(new[] { "@PJL JOB NAME=\"5\"" }, await jobs.StartJobAsync("t-1", 5, jobStart));

@@ -78,7 +78,7 @@ public abstract class JobManager : IJobManager
         }
 
         using var tcpProvider = terminal.GetTcpProvider();
-        await tcpProvider.NotifyStartJobAsync(jobId, jobStart.User.Id, jobStart.Job.externalId);
+        await tcpProvider.NotifyStartJobAsync(jobId, jobStart.User.Id, jobStart.Job.ExternalId);
         // Commands are built only after the terminal has accepted the start notification.
         return GetPjlCommands(jobId, jobStart);
     }

@@ -14,6 +14,6 @@ public class JobStartDto
 
     public class JobDto
     {
-        public string externalId { get; set; }
+        public string ExternalId { get; set; }
     }
 }
