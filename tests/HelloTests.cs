@@ -56,7 +56,7 @@ public class HelloTests
         var register = provider.GetRequiredService<TerminalRegister>();
         using var typed = new AnonymousPipeServerStream(PipeDirection.Out);
         var input = new StreamWriter(typed) { AutoFlush = true };
-        var device = new Device(standIns.DeviceOutput, "4.2.0", "2026-11-30");
+        var device = new Device(standIns.DeviceWriter, "4.2.0", "2026-11-30");
         var connected = device.ConnectAsync(int.Parse(standIns.Settings["OPT:TERMINALPORT"]!), "t-1",
             new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, typed.ClientSafePipeHandle)), default);
 

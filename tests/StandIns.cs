@@ -26,11 +26,17 @@ public sealed class StandIns : IAsyncDisposable
         Folder = folder;
         ServerPort = serverPort;
         _server = server;
+        DeviceWriter = TextWriter.Synchronized(DeviceOutput);
     }
 
     public string Folder { get; }
     public int ServerPort { get; }
     public StringWriter DeviceOutput { get; } = new();
+
+    /// <summary>
+    /// The one writer that every device stand-in of a test prints through, so that devices printing at once lose nothing.
+    /// </summary>
+    public TextWriter DeviceWriter { get; }
     public HttpClient Http { get; } = new();
 
     public Dictionary<string, string?> Settings { get; } = new()
@@ -80,7 +86,7 @@ public sealed class StandIns : IAsyncDisposable
     public CancellationTokenSource StartDevice(string address)
     {
         var stop = CancellationTokenSource.CreateLinkedTokenSource(_devices.Token);
-        _ = new Device(DeviceOutput, "4.2.0", "2026-11-30").ListenAsync(IPAddress.Parse(address), stop.Token);
+        _ = new Device(DeviceWriter, "4.2.0", "2026-11-30").ListenAsync(IPAddress.Parse(address), stop.Token);
         return stop;
     }
 
