@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Core.Core;
 using Core.Database;
@@ -35,6 +36,10 @@ public class HelloTests
             await hostedService.StartAsync(default);
         }
 
+        // The loops subscribe to the register's events once they run; a change made before that goes unseen.
+        var register = provider.GetRequiredService<TerminalRegister>();
+        await StandIns.EventuallyAsync(() => new[] { "WaitingTerminalsChanges", "ActiveTerminalsStatusChanges" }.All(name =>
+            typeof(TerminalRegister).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(register) != null), "the hello and heartbeat loops");
         return provider;
     }
 
